@@ -80,7 +80,7 @@ namespace caldaTix
                             // Reached from three places: the full-page overlay click, the ↗
                             // button, and the window-level capture listeners in the page script.
                             // All of them post the same 'open_live' message.
-                            LaunchYoutubeLive();
+                            OpenJraLiveStream();
                         }
                     }
                     catch { }

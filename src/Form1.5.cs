@@ -444,7 +444,7 @@ namespace caldaTix
         {
             // The zoom is kept between 50% and 300% and rounded to two decimals, so repeated steps
             // do not build up floating-point drift.
-            _zoomFactor = Math.Round(Math.Clamp(_zoomFactor + delta, 0.5, 3.0), 2);
+            _zoomFactor = Math.Round(Math.Max(0.5, Math.Min(3.0, _zoomFactor + delta)), 2);
             ApplyZoom();
         }
 
@@ -613,7 +613,7 @@ namespace caldaTix
 
                 if (!string.IsNullOrEmpty(_loggedInEmail))
                 {
-                    var parsedBets = await ExtractBetsDirectlyFromPageAsync();
+                    var parsedBets = await ExtractAngularBetsAsync();
                     // Bets are read from the page structure first. Parsing the plain text is used
                     // only when that finds nothing.
                     if (parsedBets.Count == 0)

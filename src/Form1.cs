@@ -138,6 +138,12 @@ namespace caldaTix
                     // keys the later line in the file wins.
                     if (l.StartsWith("IsBetPanelVisible="))
                         bool.TryParse(l.Substring("IsBetPanelVisible=".Length).Trim(), out _isLeftPanelVisible);
+                    if (l.StartsWith("ZoomFactor="))
+                        double.TryParse(l.Substring("ZoomFactor=".Length).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _zoomFactor);
+                    if (l.StartsWith("WindowWidth="))
+                        int.TryParse(l.Substring("WindowWidth=".Length).Trim(), out _savedWidth);
+                    if (l.StartsWith("WindowHeight="))
+                        int.TryParse(l.Substring("WindowHeight=".Length).Trim(), out _savedHeight);
                 }
             }
             catch { }
@@ -160,8 +166,7 @@ namespace caldaTix
                 sb.AppendLine("LineUserId=" + _lineUserId);
                 sb.AppendLine("HideStartup=" + _hideStartup.ToString());
                 // Zoom is written with the invariant culture so "1.25" never becomes "1,25" on
-                // comma-decimal locales; the loader here does not read ZoomFactor, WindowWidth or
-                // WindowHeight back.
+                // comma-decimal locales; LoadLocalConfig reads it back the same way.
                 sb.AppendLine("ZoomFactor=" + _zoomFactor.ToString("0.00", CultureInfo.InvariantCulture));
                 // Width and height are written only once they hold a positive size; 0 means no
                 // size has been recorded yet.
