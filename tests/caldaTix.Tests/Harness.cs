@@ -66,11 +66,13 @@ public static class Ui
         Context.Post(async _ =>
         {
             Messages.Clear(); Answers.Clear(); Handlers.Clear(); Errors.Clear();
-            try { await body(); done.SetResult(true); }
-            catch (Exception ex) { done.SetException(ex); }
+            try { await body(); }
+            catch (Exception ex) { Errors.Add(ex); }
+            // 開いたままのフォーム（と、その chromium）は閉じる
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) { form.Close(); form.Dispose(); }
+            done.SetResult(true);
         }, null);
         if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("UI test timed out; messages: " + string.Join(" | ", Messages));
-        done.Task.GetAwaiter().GetResult();
         if (Errors.Count > 0) throw new AggregateException(Errors);
     }
 
@@ -116,12 +118,12 @@ public static class Ui
         }
     }
 
-    public static Task<(string Caption, string Text)> WaitMessage(string caption) =>
-        WaitMessageAsync(caption);
-
-    private static async Task<(string Caption, string Text)> WaitMessageAsync(string caption)
+    public static async Task<(string Caption, string Text)> WaitMessage(string caption)
     {
         await WaitFor(() => Messages.Any(m => m.Caption == caption), "message " + caption);
+        // メッセージボックスが閉じ、呼び出し元の処理が終わるまで待つ
+        await WaitFor(() => !Application.OpenForms.Cast<Form>().Any(f => f.GetType().FullName.Contains("MessageBox")), "message box closed");
+        await Task.Delay(200);
         return Messages.Last(m => m.Caption == caption);
     }
 
@@ -187,7 +189,7 @@ public static class Server
 
     public static void Seed(string email, string[] accountFields, params string[] bets)
     {
-        string acc = $"{{\"password\":\"pw\",{string.Join(",", accountFields)}}}";
+        string acc = "{" + string.Join(",", new[] { "\"password\":\"pw\"" }.Concat(accountFields)) + "}";
         File.WriteAllText(Path.Combine(Data, "state.json"),
             $"{{\"accounts\":{{\"{email}\":{acc}}},\"bets\":[{string.Join(",", bets)}],\"next_id\":100}}");
     }
