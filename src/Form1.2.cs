@@ -433,7 +433,7 @@ public partial class Form1 : Form
             Cursor = Cursors.Hand
         };
         _btnDeleteBet.FlatAppearance.BorderSize = 0;
-        _btnDeleteBet.Click += async (s, e) => await DeleteSelectedLeftBetAsync();
+        _btnDeleteBet.Click += async (s, e) => await RemoveFromNotificationAsync();
 
         _btnDeleteByDateBet = new Button
         {
@@ -448,9 +448,25 @@ public partial class Form1 : Form
             Cursor = Cursors.Hand
         };
         _btnDeleteByDateBet.FlatAppearance.BorderSize = 0;
-        _btnDeleteByDateBet.Click += async (s, e) => await DeleteLeftBetsByDateAsync();
+        _btnDeleteByDateBet.Click += async (s, e) => await RemoveFromNotificationByDateAsync();
 
-        panelHeaderButtons.Controls.AddRange(new Control[] { _btnDeleteBet, _btnDeleteByDateBet, _btnRefreshBets });
+        // 「一覧」ボタン（馬券一覧ダイアログ）
+        var btnBetList = new Button
+        {
+            Text = "一覧",
+            Font = new Font("メイリオ", 8f, FontStyle.Bold),
+            Size = new Size(46, 24),
+            BackColor = Color.FromArgb(41, 128, 185),
+            ForeColor = Color.White,
+            FlatStyle = FlatStyle.Flat,
+            Margin = new Padding(2, 0, 0, 0),
+            Padding = new Padding(0),
+            Cursor = Cursors.Hand
+        };
+        btnBetList.FlatAppearance.BorderSize = 0;
+        btnBetList.Click += (s, e) => ShowBetListDialog();
+
+        panelHeaderButtons.Controls.AddRange(new Control[] { _btnDeleteBet, _btnDeleteByDateBet, _btnRefreshBets, btnBetList });
         pnlHeaderRow1.Controls.Add(panelHeaderButtons);
 
         // 行2: 通知済表示チェック

@@ -20,7 +20,12 @@ builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.
 var app = builder.Build();
 
 JsonObject Load() => File.Exists(statePath) ? JsonNode.Parse(File.ReadAllText(statePath))!.AsObject() : new JsonObject();
-void Save(JsonObject state) => File.WriteAllText(statePath, state.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+void Save(JsonObject state)
+{
+    // 書き途中のファイルを読ませないよう、別名に書いてから置き換える
+    File.WriteAllText(statePath + ".tmp", state.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+    File.Move(statePath + ".tmp", statePath, true);
+}
 JsonObject Accounts(JsonObject state) => (state["accounts"] ??= new JsonObject()).AsObject();
 JsonArray Bets(JsonObject state) => (state["bets"] ??= new JsonArray()).AsArray();
 string Str(JsonElement body, string name) => body.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";

@@ -113,7 +113,7 @@ public static class Ui
         var end = DateTime.Now.AddMilliseconds(timeoutMs);
         while (!condition())
         {
-            if (DateTime.Now > end) throw new TimeoutException("waited for " + what + "; messages: " + string.Join(" | ", Messages));
+            if (DateTime.Now > end) throw new TimeoutException("waited for " + what + "; messages: " + string.Join(" | ", Messages) + "; open: " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
             await Task.Delay(50);
         }
     }
@@ -140,7 +140,7 @@ public static class Ui
         Assert.True(EulaForm.CheckAndShowEula());
         var form = new Form1();
         form.Show();
-        await WaitFor(() => Get<Microsoft.Web.WebView2.WinForms.WebView2>(form, "_webView").CoreWebView2 != null && Get<System.Windows.Forms.Timer>(form, "_pollTimer") != null, "main browser");
+        await WaitFor(() => Get<Microsoft.Web.WebView2.WinForms.WebView2>(form, "_webView").CoreWebView2 != null && Get<System.Windows.Forms.Timer>(form, "_pollTimer") != null, "main browser", 60000);
         return form;
     }
 
@@ -190,12 +190,17 @@ public static class Server
     public static void Seed(string email, string[] accountFields, params string[] bets)
     {
         string acc = "{" + string.Join(",", new[] { "\"password\":\"pw\"" }.Concat(accountFields)) + "}";
-        File.WriteAllText(Path.Combine(Data, "state.json"),
-            $"{{\"accounts\":{{\"{email}\":{acc}}},\"bets\":[{string.Join(",", bets)}],\"next_id\":100}}");
+        string path = Path.Combine(Data, "state.json");
+        File.WriteAllText(path + ".seed", $"{{\"accounts\":{{\"{email}\":{acc}}},\"bets\":[{string.Join(",", bets)}],\"next_id\":100}}");
+        if (File.Exists(path)) File.Replace(path + ".seed", path, null); else File.Move(path + ".seed", path);
     }
 
-    public static string Bet(int id, string email, DateTime date, string extra = "") =>
-        $"{{\"id\":{id},\"email\":\"{email}\",\"race_date\":\"{date:yyyy-MM-dd}\",\"jyo_name\":\"中山\",\"race_num\":{id % 12 + 1},\"ticket_type\":\"馬連\",\"bet_numbers\":\"1-{id % 9 + 2}\",\"amount\":100,\"is_settled\":0,\"is_hit\":0,\"payoff_amount\":0,\"is_notified\":0,\"is_taiken\":0{extra}}}";
+    public static string Bet(int id, string email, DateTime date, string extra = "")
+    {
+        var bet = JsonNode.Parse($"{{\"id\":{id},\"email\":\"{email}\",\"race_date\":\"{date:yyyy-MM-dd}\",\"jyo_name\":\"中山\",\"race_num\":{id % 12 + 1},\"ticket_type\":\"馬連\",\"bet_numbers\":\"1-{id % 9 + 2}\",\"amount\":100,\"is_settled\":0,\"is_hit\":0,\"payoff_amount\":0,\"is_notified\":0,\"is_taiken\":0}}").AsObject();
+        foreach (var field in JsonNode.Parse("{" + extra.TrimStart(',') + "}").AsObject().ToList()) bet[field.Key] = field.Value.DeepClone();
+        return bet.ToJsonString();
+    }
 
     public static List<JsonObject> Bets(string email) =>
         State()["bets"].AsArray().Select(b => b.AsObject()).Where(b => (string)b["email"] == email).ToList();
