@@ -17,9 +17,9 @@ for h in $hosts; do
 done
 if [ ! -f "$data/cert.pfx" ]; then
   san=$(printf 'DNS:%s,' $hosts)
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=caldaTix stand-in" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=caldaTix stand-in $(date +%s%N)" \
     -addext "subjectAltName=${san%,}" -keyout "$data/key.pem" -out "$data/cert.pem" 2>/dev/null
-  openssl pkcs12 -export -in "$data/cert.pem" -inkey "$data/key.pem" -out "$data/cert.pfx" -passout pass:
+  openssl pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -in "$data/cert.pem" -inkey "$data/key.pem" -out "$data/cert.pfx" -passout pass:
 fi
 cert-sync --quiet --user "$data/cert.pem" >/dev/null
 

@@ -39,6 +39,8 @@ public static class Ui
 
     static Ui()
     {
+        // テストのページは自己署名証明書で配る
+        Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", "--ignore-certificate-errors");
         SynchronizationContext ctx = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
