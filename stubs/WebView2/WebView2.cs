@@ -38,8 +38,9 @@ namespace Microsoft.Web.WebView2.Core
         internal string[] BrowserArguments()
         {
             string extra = Options?.AdditionalBrowserArguments ?? Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS") ?? "";
-            var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync" };
-            foreach (Match m in Regex.Matches(extra, "(?:[^\\s\"]+|\"[^\"]*\")+")) args.Add(m.Value.Replace("\"", ""));
+            var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-popup-blocking" };
+            // 引用符はそのまま渡す（PuppeteerSharp は引数を空白でつないでプロセスを起動する）
+            foreach (Match m in Regex.Matches(extra, "(?:[^\\s\"]+|\"[^\"]*\")+")) args.Add(m.Value);
             return args.ToArray();
         }
 
@@ -176,14 +177,15 @@ namespace Microsoft.Web.WebView2.Core
                 if (e.Frame == _page.MainFrame) SetSource(e.Frame.Url);
             };
             // window.open は NewWindowRequested へ。Handled なら新しい窓を閉じる
-            _page.Popup += (s, e) =>
+            _browser.TargetCreated += (s, e) =>
             {
-                var popup = e.PopupPage;
+                var target = e.Target;
+                if (target.Opener != _page.Target) return;
                 Raise(() =>
                 {
-                    var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = popup.Url };
+                    var args = new CoreWebView2NewWindowRequestedEventArgs { Uri = target.Url };
                     NewWindowRequested?.Invoke(this, args);
-                    if (args.Handled) _ = popup.CloseAsync();
+                    if (args.Handled) _ = Task.Run(async () => await (await target.PageAsync().ConfigureAwait(false)).CloseAsync().ConfigureAwait(false));
                 });
             };
         }

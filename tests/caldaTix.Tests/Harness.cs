@@ -120,6 +120,17 @@ public static class Ui
         }
     }
 
+    public static async Task WaitForScript(Microsoft.Web.WebView2.WinForms.WebView2 view, string script, string expected)
+    {
+        var end = DateTime.Now.AddSeconds(30);
+        string value;
+        while ((value = await view.ExecuteScriptAsync(script)) != expected)
+        {
+            if (DateTime.Now > end) throw new TimeoutException("waited for " + script + ", last " + value);
+            await Task.Delay(100);
+        }
+    }
+
     public static async Task<(string Caption, string Text)> WaitMessage(string caption)
     {
         await WaitFor(() => Messages.Any(m => m.Caption == caption), "message " + caption);
