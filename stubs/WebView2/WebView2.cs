@@ -113,6 +113,10 @@ namespace Microsoft.Web.WebView2.Core
 
         internal static async Task<CoreWebView2> CreateAsync(CoreWebView2Environment env, SynchronizationContext ui)
         {
+            // 前のブラウザが残したプロファイルのロックを消す（終了済みのプロセスがゾンビとして残ると chromium は起動を断る）
+            if (env.UserDataFolder != null)
+                foreach (var name in new[] { "SingletonLock", "SingletonSocket", "SingletonCookie" })
+                    try { File.Delete(Path.Combine(env.UserDataFolder, name)); } catch { }
             var browser = await Puppeteer.LaunchAsync(new LaunchOptions
             {
                 ExecutablePath = env.ExecutablePath,

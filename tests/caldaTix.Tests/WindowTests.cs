@@ -125,9 +125,11 @@ public class WindowTests
         var removed = new List<Control>();
         form.ControlAdded += (s, e) => { if (e.Control.Controls.OfType<Label>().Any(l => l.Text.Contains("カメラフラッシュ"))) flashes.Add(e.Control); };
         form.ControlRemoved += (s, e) => removed.Add(e.Control);
+        await WaitFor(() => status.Text.StartsWith("表示完了"), "page shown");
+        string text = status.Text;
         Call(status, "OnDoubleClick", EventArgs.Empty);
         await WaitFor(() => flashes.Count == 1 && removed.Contains(flashes[0]), "flash shown and removed");
-        Assert.Equal(status.Text, Clipboard.GetText());
+        Assert.Equal(text, Clipboard.GetText());
     });
 
     [Fact]
