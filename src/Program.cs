@@ -5,8 +5,6 @@ internal static class Program
     [STAThread]
     private static void Main()
     {
-        Application.EnableVisualStyles();
-        Application.SetCompatibleTextRenderingDefault(false);
         // 使用許諾に同意しなければ終了
         if (!EulaForm.CheckAndShowEula()) return;
         Application.Run(new Form1());

@@ -20,24 +20,22 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2EnvironmentOptions
     {
-        public string AdditionalBrowserArguments { get; set; }
     }
 
     public class CoreWebView2Environment
     {
-        public string BrowserExecutableFolder { get; private set; }
-        public string UserDataFolder { get; private set; }
-        public CoreWebView2EnvironmentOptions Options { get; private set; }
+        internal string BrowserExecutableFolder { get; private set; }
+        internal string UserDataFolder { get; private set; }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
         {
-            return Task.FromResult(new CoreWebView2Environment { BrowserExecutableFolder = browserExecutableFolder, UserDataFolder = userDataFolder, Options = options });
+            return Task.FromResult(new CoreWebView2Environment { BrowserExecutableFolder = browserExecutableFolder, UserDataFolder = userDataFolder });
         }
 
         // 本物のランタイムと同じく、追加の引数は環境変数 WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS から読む
         internal string[] BrowserArguments()
         {
-            string extra = Options?.AdditionalBrowserArguments ?? Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS") ?? "";
+            string extra = Environment.GetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS") ?? "";
             var args = new List<string> { "--no-sandbox", "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync", "--disable-popup-blocking" };
             // 引用符はそのまま渡す（PuppeteerSharp は引数を空白でつないでプロセスを起動する）
             foreach (Match m in Regex.Matches(extra, "(?:[^\\s\"]+|\"[^\"]*\")+")) args.Add(m.Value);
@@ -94,6 +92,7 @@ namespace Microsoft.Web.WebView2.Core
         private readonly IPage _page;
         private readonly SynchronizationContext _ui;
         private string _source = "about:blank";
+        private volatile bool _closing;
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
@@ -148,7 +147,8 @@ namespace Microsoft.Web.WebView2.Core
                 var req = e.Request;
                 try
                 {
-                    if (req.IsNavigationRequest && req.Frame == _page.MainFrame)
+                    // 閉じている間は UI スレッドを待たない（Dispose が UI スレッドで終了を待っている）
+                    if (req.IsNavigationRequest && req.Frame == _page.MainFrame && !_closing)
                     {
                         var args = new CoreWebView2NavigationStartingEventArgs { Uri = req.Url };
                         _ui.Send(_ => NavigationStarting?.Invoke(this, args), null);
@@ -260,6 +260,7 @@ namespace Microsoft.Web.WebView2.Core
 
         internal void Close()
         {
+            _closing = true;
             try { Task.Run(() => _browser.CloseAsync()).Wait(15000); } catch { }
         }
     }

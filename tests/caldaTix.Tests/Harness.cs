@@ -246,7 +246,9 @@ public sealed class PageServer : IDisposable
         {
             TcpClient client;
             try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
-            _ = Task.Run(() => Serve(client));
+            // chromium の先行接続が何も送らずに待つこともあるので、スレッドプールを使わず時間を切る
+            client.ReceiveTimeout = 5000;
+            new Thread(() => Serve(client)) { IsBackground = true }.Start();
         }
     }
 
