@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 using static caldaTix.Tests.Ui;
@@ -9,23 +10,23 @@ namespace caldaTix.Tests;
 public class StartupTests
 {
     [Fact]
-    public void J1_LicenceDialogDecidesWhetherTheProgramStarts() => Run(async () =>
+    public void J1_LicenceDialogDecidesWhetherTheProgramStarts() => Run(() =>
     {
         string eulaTxt = Path.Combine(Dir, "使用許諾.txt");
         File.Delete(IniPath);
         File.Delete(eulaTxt);
 
-        OnForm<EulaForm>(async f => { Click(f, "_btnDecline"); await System.Threading.Tasks.Task.Yield(); });
+        OnForm<EulaForm>(f => { Click(f, "_btnDecline"); return Task.CompletedTask; });
         Assert.False(EulaForm.CheckAndShowEula());
         Assert.False(File.Exists(IniPath));
         Assert.Contains("使用許諾契約書", File.ReadAllText(eulaTxt));
 
-        OnForm<EulaForm>(async f =>
+        OnForm<EulaForm>(f =>
         {
             Assert.False(Get<Button>(f, "_btnAccept").Enabled);
             Get<CheckBox>(f, "_chkAgree").Checked = true;
             Click(f, "_btnAccept");
-            await System.Threading.Tasks.Task.Yield();
+            return Task.CompletedTask;
         });
         Assert.True(EulaForm.CheckAndShowEula());
         Assert.Equal("1", ReadIni()["EulaAccepted"]);
@@ -35,7 +36,7 @@ public class StartupTests
         Assert.True(EulaForm.CheckAndShowEula());
         Assert.True(EulaForm.CheckAndShowEula());
         Assert.Single(File.ReadAllLines(IniPath), l => l == "EulaAccepted=1");
-        await System.Threading.Tasks.Task.Yield();
+        return Task.CompletedTask;
     });
 
     [Fact]
