@@ -15,10 +15,6 @@ public class BetListTests
     private static string[] Rows(DataGridView grid, string column) =>
         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[column].Value?.ToString()).ToArray();
 
-    private static Button FindButton(Control parent, string text) =>
-        parent.Controls.OfType<Button>().FirstOrDefault(b => b.Text == text)
-        ?? parent.Controls.Cast<Control>().Select(c => FindButton(c, text)).FirstOrDefault(b => b != null);
-
     [Fact]
     public void J7_LeftPanelListsTheWeeksBetsByDate() => Run(async () =>
     {
@@ -109,7 +105,7 @@ public class BetListTests
             Server.Bet(1, email, today, ",\"notify_method\":\"line\",\"notify_target\":\"all\",\"notify_timing\":\"summary\""),
             Server.Bet(2, email, today), Server.Bet(3, email, today.AddDays(-1)));
         var form = await OpenMain("Email=" + email, "HideStartup=True");
-        var listButton = FindButton(form, "一覧");
+        var listButton = Find<Button>(form, "一覧");
 
         OnForm<BetListForm>(async f =>
         {

@@ -190,6 +190,11 @@ public static class Ui
     }
 
     public static void Click(object form, string button) => Get<Button>(form, button).PerformClick();
+
+    /// <summary>A control made as a local variable, found by its text.</summary>
+    public static T Find<T>(Control parent, string text) where T : Control =>
+        parent.Controls.OfType<T>().FirstOrDefault(c => c.Text == text)
+        ?? parent.Controls.Cast<Control>().Select(c => Find<T>(c, text)).FirstOrDefault(c => c != null);
 }
 
 /// <summary>The server stand-in's state file and outbox (stubs/NotifyServer/data).</summary>

@@ -14,10 +14,6 @@ namespace caldaTix.Tests;
 
 public class WindowTests
 {
-    private static T Find<T>(Control parent, string text) where T : Control =>
-        parent.Controls.OfType<T>().FirstOrDefault(c => c.Text == text)
-        ?? parent.Controls.Cast<Control>().Select(c => Find<T>(c, text)).FirstOrDefault(c => c != null);
-
     [Fact]
     public void J11_IpatBrowserSiteSwitchAndZoom() => Run(async () =>
     {
