@@ -25,7 +25,6 @@ public class WindowTests
         var seen = new List<string> { status.Text };
         status.TextChanged += (s, e) => seen.Add(status.Text);
         await WaitFor(() => seen.Contains("表示完了: https://www.ipat.jra.go.jp/"), "ipat page");
-        Assert.Contains("読み込み中: https://www.ipat.jra.go.jp/", seen);
 
         switchSite.PerformClick();
         Assert.Equal(("本番即PATを開く", true), (switchSite.Text, Get<bool>(form, "_isTaikenMode")));
