@@ -1,7 +1,6 @@
 #!/usr/bin/env bash
 # 使い方: stubs/run.sh CMD...
-# CMD の前に、DISPLAY がなければ Xvfb を、音声カードがなければ ALSA の既定の出力を null に向け（stubs/alsa-null.conf）、
-# そして通知サーバーの代替品（stubs/NotifyServer）を
+# CMD の前に、DISPLAY がなければ Xvfb を、そして通知サーバーの代替品（stubs/NotifyServer）を
 # https://127.0.0.1:443 で起動し、CMD が終わったら自分で起動したものを止める。
 # サーバーのホスト名は /etc/hosts で 127.0.0.1 に向け、自己署名証明書を Mono に信頼させる。
 set -u
@@ -30,6 +29,7 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:97
 fi
 
+# 音声カードがなければ、ALSA の既定の PCM を null プラグインに向ける（stubs/alsa-null.conf）
 if ! grep -qs '^ *[0-9]' /proc/asound/cards; then
   export ALSA_CONFIG_PATH="$here/alsa-null.conf"
 fi
