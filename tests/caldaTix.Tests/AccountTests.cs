@@ -103,10 +103,13 @@ public class AccountTests
         const string email = "j5@example.jp";
         Server.Seed(email, new[] { "\"notify_target\":\"hit_only\"" });
         var form = await OpenMain("Email=" + email, "HideStartup=True");
+        const string shownId = "Ufedcba9876543210fedcba9876543210";
+        Server.Seed(email, new[] { "\"notify_target\":\"hit_only\"", $"\"line_user_id\":\"{shownId}\"" });
 
         OnForm<SetupForm>(async f =>
         {
             var txtLine = Get<TextBox>(f, "txtLineUserId");
+            await WaitFor(() => txtLine.Text == shownId, "server settings shown");
             txtLine.Text = "U123";
             Click(f, "btnSaveLineId");
             await WaitMessage("LINEユーザーID入力エラー");
