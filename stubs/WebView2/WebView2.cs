@@ -116,6 +116,10 @@ namespace Microsoft.Web.WebView2.Core
             if (env.UserDataFolder != null)
                 foreach (var name in new[] { "SingletonLock", "SingletonSocket", "SingletonCookie" })
                     try { File.Delete(Path.Combine(env.UserDataFolder, name)); } catch { }
+            // Mono では chromium 1 つごとにパイプの読み取りと終了待ちがスレッドプールのスレッドを占めるので、
+            // プログラムの処理（HTTPS 要求や await の続き）が待たされないよう、ワーカーの下限を上げておく
+            ThreadPool.GetMinThreads(out int workers, out int io);
+            if (workers < 32) ThreadPool.SetMinThreads(32, io);
             var browser = await Puppeteer.LaunchAsync(new LaunchOptions
             {
                 ExecutablePath = env.ExecutablePath,
