@@ -309,7 +309,8 @@ namespace caldaTix
             {
                 var payload = new { action = "delete", email = _userEmail, bet_id = id };
                 var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-                await _http.PostAsync($"{ServerUrl}/api/tuti/bets", content);
+                var res = await _http.PostAsync($"{ServerUrl}/api/tuti/bets", content);
+                if (!res.IsSuccessStatusCode) { MessageBox.Show("削除処理に失敗しました。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
                 await LoadBetsAsync();
             }
             catch (Exception ex) { MessageBox.Show("削除エラー: " + ex.Message); }

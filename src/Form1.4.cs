@@ -273,6 +273,10 @@ namespace caldaTix
                             (document.head || document.documentElement).appendChild(style);
                         }
 
+                        // 以下のタイマー・監視・リスナーは 1 つのページに 1 組だけ。再実行では足さない
+                        if (window.zenritecLiveStarted) return;
+                        window.zenritecLiveStarted = true;
+
                         function fixTopMargins() {
                             try {
                                 const pm = document.getElementById('page-manager');
@@ -507,7 +511,8 @@ namespace caldaTix
                     // the injected style, overlay or buttons. The script looks up
                     // 'zenritec-live-style', 'zenritec-click-overlay' and 'zenritec-overlay-controls' by
                     // id before creating them, so running it again adds no second style sheet,
-                    // overlay or button bar.
+                    // overlay or button bar, and it starts its timers, observer and window
+                    // listeners only once per page.
                     try
                     {
                         // This literal must stay identical to the document-created script and to
@@ -656,6 +661,10 @@ namespace caldaTix
                             `;
                             (document.head || document.documentElement).appendChild(style);
                         }
+
+                        // 以下のタイマー・監視・リスナーは 1 つのページに 1 組だけ。再実行では足さない
+                        if (window.zenritecLiveStarted) return;
+                        window.zenritecLiveStarted = true;
 
                         function fixTopMargins() {
                             try {
@@ -1036,6 +1045,10 @@ namespace caldaTix
                             `;
                             (document.head || document.documentElement).appendChild(style);
                         }
+
+                        // 以下のタイマー・監視・リスナーは 1 つのページに 1 組だけ。再実行では足さない
+                        if (window.zenritecLiveStarted) return;
+                        window.zenritecLiveStarted = true;
 
                         function fixTopMargins() {
                             try {

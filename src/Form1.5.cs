@@ -703,7 +703,8 @@ namespace caldaTix
                     _ = LoadLeftPanelBetsAsync();
                 }
             }
-            catch { }
+            // 通信エラーなどで登録できなかったページは、次の確認でもう一度読む
+            catch { _lastProcessedHash = ""; }
         }
 
         private void TriggerShutterFlashEffect(string message = "📸 馬券取得・保存完了！")

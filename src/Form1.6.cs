@@ -220,9 +220,9 @@ namespace caldaTix
                         if (mT3.Success) h3 = ExtractNumbersFromStr(mT3.Groups[1].Value);
 
                         // 「軸」「１着」「２着」「３着」「相手」形式
-                        var mA1 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*([^\n馬枠軸相手]+)");
-                        var mA2 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:２着|2着)[：:\s]*([^\n馬枠軸相手]+)");
-                        var mA3 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:相手|３着|3着)[：:\s]*([^\n馬枠軸相手]+)");
+                        var mA1 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var mA2 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:２着|2着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var mA3 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:相手|３着|3着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
                         
                         // Labelled 馬/枠 slots take priority; the 軸/着順/相手 labels only fill slots
                         // still empty.

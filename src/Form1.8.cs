@@ -11,8 +11,7 @@ public partial class Form1 : Form
 {
     /// <summary>
     /// Reads the cart in two ways: from the Angular scope of each bet row first, and from the table
-    /// DOM if that fails. Any exception returns whatever was collected so far, which is usually an
-    /// empty list.
+    /// DOM if that fails. Any exception returns an empty list, never part of the cart.
     /// </summary>
     private async Task<List<ParsedBet>> ExtractAngularBetsAsync()
     {
@@ -276,9 +275,9 @@ public partial class Form1 : Form
 
                         // These axis and placing labels are a fallback and fill only the lists
                         // still empty after the 馬n/枠n matches.
-                        var jiku = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*([^\n馬枠軸相手]+)");
-                        var aite1 = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:２着|2着)[：:\s]*([^\n馬枠軸相手]+)");
-                        var aite2 = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:相手|３着|3着)[：:\s]*([^\n馬枠軸相手]+)");
+                        var jiku = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var aite1 = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:２着|2着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var aite2 = System.Text.RegularExpressions.Regex.Match(targetCombi, @"(?:相手|３着|3着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
 
                         if (h1.Count == 0 && jiku.Success) h1 = ExtractNumbersFromStr(jiku.Groups[1].Value);
                         if (h2.Count == 0 && aite1.Success) h2 = ExtractNumbersFromStr(aite1.Groups[1].Value);
@@ -347,7 +346,7 @@ public partial class Form1 : Form
                 }
             }
         }
-        catch {}
+        catch { results.Clear(); }
 
         return results;
     }

@@ -452,7 +452,7 @@ namespace caldaTix
                 }
             };
 
-            this.Controls.AddRange(new Control[] { pnlAccount, pnlCondition, pnlLine, chkShowOnStartup });
+            this.Controls.AddRange(new Control[] { pnlAccount, pnlCondition, pnlLine, chkShowOnStartup, chkUseRacingViewer });
 
             this.ResumeLayout(false);
             this.PerformLayout();
@@ -844,6 +844,7 @@ namespace caldaTix
                 Location = new Point(x, y),
                 Size = new Size(w, h)
             };
+            Size regionSize = Size.Empty;
             p.Paint += (s, e) =>
             {
                 var g = e.Graphics;
@@ -856,7 +857,14 @@ namespace caldaTix
                     path.AddArc(p.Width - r - 1, p.Height - r - 1, r, r, 0, 90);
                     path.AddArc(0, p.Height - r - 1, r, r, 90, 90);
                     path.CloseAllFigures();
-                    p.Region = new Region(path);
+                    // 大きさが変わったときだけ切り抜きを作り直し、古いものは捨てる
+                    if (p.Size != regionSize)
+                    {
+                        var oldRegion = p.Region;
+                        p.Region = new Region(path);
+                        oldRegion?.Dispose();
+                        regionSize = p.Size;
+                    }
                     using (var b = new SolidBrush(p.BackColor)) g.FillPath(b, path);
                 }
             };

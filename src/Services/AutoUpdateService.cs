@@ -81,7 +81,7 @@ namespace caldaTix.Services
                         archVersionTxt = Path.Combine(basePath, "version.txt");
                     }
 
-                    string archExePath = Path.Combine(basePath, ExeFileName);
+                    string archExePath = Path.Combine(Path.GetDirectoryName(archVersionTxt), ExeFileName);
                     if (File.Exists(archVersionTxt) && File.Exists(archExePath))
                     {
                         string rawTxt = File.ReadAllText(archVersionTxt, Encoding.UTF8);
@@ -122,7 +122,8 @@ namespace caldaTix.Services
                         }
                         else
                         {
-                            string srcExe = Path.Combine(LocalPublishPath, ExeFileName);
+                            string srcExe = Path.Combine(LocalPublishPath, ArchSubPath, ExeFileName);
+                            if (!File.Exists(Path.Combine(LocalPublishPath, ArchSubPath, "version.txt"))) srcExe = Path.Combine(LocalPublishPath, ExeFileName);
                             if (File.Exists(srcExe))
                             {
                                 File.Copy(srcExe, tempExe, true);
@@ -184,7 +185,10 @@ del ""%~f0""
                     if (isManual) ShowMessage($"お使いのバージョン (" + currentVersion + ") は最新です。", "バージョン確認", MessageBoxIcon.Information);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                ShowMessage("バージョンアップに失敗しました。\n" + ex.Message, "エラー", MessageBoxIcon.Error);
+            }
             finally
             {
                 _isChecking = false;

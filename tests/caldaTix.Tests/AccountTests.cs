@@ -75,6 +75,7 @@ public class AccountTests
         OnForm<SetupForm>(async f =>
         {
             await WaitFor(() => Get<RadioButton>(f, "rdoAll").Checked && Get<RadioButton>(f, "rdoSummary").Checked, "server settings shown");
+            Assert.Same(f, Get<CheckBox>(f, "chkUseRacingViewer").Parent);
 
             Get<RadioButton>(f, "rdoHitOnly").Checked = true;
             await WaitFor(() => Account(email).Contains("\"notify_target\":\"hit_only\""), "target saved");

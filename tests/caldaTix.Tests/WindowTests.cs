@@ -74,6 +74,17 @@ public class WindowTests
         await yt.ExecuteScriptAsync("document.getElementById('zenritec-overlay-btn-ext').click()");
         await WaitFor(() => messages.Contains("open_live"), "open_live message");
 
+        // 読み込み後にもページ内の遷移でもスクリプトを流し直すが、タイマーは増やさない（live のページが setInterval を数える）
+        await WaitForScript(yt, "window.intervalsAfterLoad > 0", "true");
+        await Task.Delay(1000);
+        string intervals = await yt.ExecuteScriptAsync("window.intervalsAfterLoad");
+        await yt.ExecuteScriptAsync("history.pushState(null, '', '?route'); 1");
+        await WaitFor(() => yt.Source.ToString() == live + "?route", "in-page route");
+        await yt.ExecuteScriptAsync("history.replaceState(null, '', location.pathname); 1");
+        await WaitFor(() => yt.Source.ToString() == live, "route back");
+        await Task.Delay(1000);
+        Assert.Equal(intervals, await yt.ExecuteScriptAsync("window.intervalsAfterLoad"));
+
         // 許可リストの外への遷移は止められ、ペインは元のページのまま
         var cancelled = new List<string>();
         yt.CoreWebView2.NavigationStarting += (s, e) => { if (e.Cancel) cancelled.Add(e.Uri); };
@@ -130,7 +141,9 @@ public class WindowTests
     [Fact]
     public void J16_NewerVersionIsOfferedAndDownloaded() => Run(async () =>
     {
-        string dir = Path.Combine(Server.Data, "update", "caldaTix_IPAT", Environment.Is64BitProcess ? "x64" : "x86");
+        string arch = Environment.Is64BitProcess ? "x64" : "x86";
+        string dir = Path.Combine(Server.Data, "update", "caldaTix_IPAT", arch);
+        string local = Path.GetFullPath((string)Call(typeof(AutoUpdateService), "get_LocalPublishPath"));
         string newExe = Path.Combine(Dir, Path.GetFileName(Application.ExecutablePath) + ".new");
         Directory.CreateDirectory(dir);
         File.Delete(newExe);
@@ -147,15 +160,31 @@ public class WindowTests
             await WaitFor(() => Messages.Count(m => m.Caption == "バージョンアップ確認") == 2, "second offer");
             await WaitFor(() => File.Exists(Path.Combine(Dir, "update.bat")) && File.Exists(newExe), "download");
             Assert.Equal(4096, new FileInfo(newExe).Length);
+            // Mono は update.bat を起動できないので、失敗を知らせる
+            await WaitMessage("エラー");
 
             Messages.Clear();
             File.WriteAllText(Path.Combine(dir, "version.txt"), "0.0.1");
             AutoUpdateService.CheckForUpdates(false);
             await Task.Delay(2000);
             Assert.Empty(Messages);
+
+            // サーバーに届かないときは、手元の publish の CPU 別フォルダーの版とプログラムを使う
+            File.Delete(Path.Combine(dir, "version.txt"));
+            File.Delete(Path.Combine(dir, "caldaTix_ipat.exe"));
+            File.Delete(newExe);
+            Directory.CreateDirectory(Path.Combine(local, arch));
+            File.WriteAllText(Path.Combine(local, arch, "version.txt"), "999.0.0");
+            File.WriteAllBytes(Path.Combine(local, arch, "caldaTix_ipat.exe"), new byte[2048]);
+            AutoUpdateService.CheckForUpdates(false);
+            await WaitMessage("バージョンアップ確認");
+            await WaitFor(() => File.Exists(newExe), "copy from the publish folder");
+            Assert.Equal(2048, new FileInfo(newExe).Length);
+            await WaitMessage("エラー");
         }
         finally
         {
+            if (Directory.Exists(local)) Directory.Delete(local, true);
             File.Delete(Path.Combine(dir, "version.txt"));
             File.Delete(newExe);
             File.Delete(Path.Combine(Dir, "update.bat"));
