@@ -122,8 +122,7 @@ namespace caldaTix.Services
                         }
                         else
                         {
-                            string srcExe = Path.Combine(LocalPublishPath, ArchSubPath, ExeFileName);
-                            if (!File.Exists(Path.Combine(LocalPublishPath, ArchSubPath, "version.txt"))) srcExe = Path.Combine(LocalPublishPath, ExeFileName);
+                            string srcExe = Path.Combine(LocalPublishPath, File.Exists(Path.Combine(LocalPublishPath, ArchSubPath, "version.txt")) ? ArchSubPath : "", ExeFileName);
                             if (File.Exists(srcExe))
                             {
                                 File.Copy(srcExe, tempExe, true);
