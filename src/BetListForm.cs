@@ -41,9 +41,9 @@ namespace caldaTix
             DateTime fridayStart = dtDate.AddDays(-diffFriday);
             DateTime twoDaysAgo = dtDate.AddDays(-2);
             DateTime from = fridayStart < twoDaysAgo ? fridayStart : twoDaysAgo;
-            DateTime nextDayOfBet = dtDate.AddDays(4);
-            DateTime sundayAfterSunday = fridayStart.AddDays(6);
-            DateTime to = nextDayOfBet > sundayAfterSunday ? nextDayOfBet : sundayAfterSunday;
+            DateTime fourDaysLater = dtDate.AddDays(4);
+            DateTime thursdayAfter = fridayStart.AddDays(6);
+            DateTime to = fourDaysLater > thursdayAfter ? fourDaysLater : thursdayAfter;
             return (from, to);
         }
 

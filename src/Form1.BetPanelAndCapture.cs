@@ -71,13 +71,13 @@ namespace caldaTix
             var d = dt.Date;
             // DayOfWeek counts Sunday as 0, so subtracting 5 measures days back to Friday. The +7
             // keeps the value non-negative before the % 7, giving 0 on Friday and 6 on Thursday.
-            int diffToSaturday = ((int)d.DayOfWeek - 5 + 7) % 7;
-            DateTime fromSat = d.AddDays(-diffToSaturday);
-            DateTime prevFri = d.AddDays(-2);
-            DateTime fromDate = fromSat < prevFri ? fromSat : prevFri;
-            DateTime thisSun = d.AddDays(4);
-            DateTime nextSat = fromSat.AddDays(6);
-            DateTime toDate = thisSun > nextSat ? thisSun : nextSat;
+            int diffToFriday = ((int)d.DayOfWeek - 5 + 7) % 7;
+            DateTime fridayStart = d.AddDays(-diffToFriday);
+            DateTime twoDaysAgo = d.AddDays(-2);
+            DateTime fromDate = fridayStart < twoDaysAgo ? fridayStart : twoDaysAgo;
+            DateTime fourDaysLater = d.AddDays(4);
+            DateTime thursdayAfter = fridayStart.AddDays(6);
+            DateTime toDate = fourDaysLater > thursdayAfter ? fourDaysLater : thursdayAfter;
             return (fromDate, toDate);
         }
 
@@ -192,7 +192,7 @@ namespace caldaTix
                             else if (b.TryGetProperty("user_notify_timing", out var uTiming) && !string.IsNullOrEmpty(uTiming.GetString())) ti = uTiming.GetString()!;
 
                             int isTaikenVal = 0;
-                            if (b.TryGetProperty("is_taiken", out var takProp)) isTaikenVal = takProp.GetInt32();
+                            if (b.TryGetProperty("is_taiken", out var taikenProp)) isTaikenVal = taikenProp.GetInt32();
 
                             loaded.Add(new BetItemModel
                             {
@@ -689,8 +689,8 @@ namespace caldaTix
                     // Any notify method other than "line" or "both" is shown as mail.
                     string methodStr = _notifyMethod == "line" ? "LINE" : (_notifyMethod == "both" ? "メール＋LINE" : "メール");
                     string bet1Str = parsedBets.Count > 0 ? $"{parsedBets[0].JyoName}{parsedBets[0].RaceNum}R {parsedBets[0].TicketType} (1点¥{parsedBets[0].Amount:N0})" : "";
-                    string takenLabel = isTaikenVal == 1 ? "［体験］" : "［本番］";
-                    _txtStatus.Text = $"【馬券登録完了{takenLabel}】{bet1Str} など {registeredCount}件を自動登録しました（通知先: {methodStr}）";
+                    string taikenLabel = isTaikenVal == 1 ? "［体験］" : "［本番］";
+                    _txtStatus.Text = $"【馬券登録完了{taikenLabel}】{bet1Str} など {registeredCount}件を自動登録しました（通知先: {methodStr}）";
                     _txtStatus.ForeColor = Color.FromArgb(46, 204, 113);
 
                     _progressBar.Style = ProgressBarStyle.Continuous;

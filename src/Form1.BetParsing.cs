@@ -167,21 +167,21 @@ namespace caldaTix
                 string normalizedText = text.Replace("\r\n", "\n").Replace("\r", "\n");
 
                 // 番号・レース名・入力内容・金額のブロックを1件ずつ抽出
-                var regex6 = new System.Text.RegularExpressions.Regex(@"(?:^|\n)\s*(\d+)\s*\n\s*([^\n]*?(札幌|函館|福島|新潟|東京|中山|中京|京都|阪神|小倉)[^\n]*?(\d{1,2})R\s*([^\n]+))\s*\n\s*([^\n]+?)\s*\n\s*([0-9,]+)\s*円", System.Text.RegularExpressions.RegexOptions.Multiline);
+                var blockRegex = new System.Text.RegularExpressions.Regex(@"(?:^|\n)\s*(\d+)\s*\n\s*([^\n]*?(札幌|函館|福島|新潟|東京|中山|中京|京都|阪神|小倉)[^\n]*?(\d{1,2})R\s*([^\n]+))\s*\n\s*([^\n]+?)\s*\n\s*([0-9,]+)\s*円", System.Text.RegularExpressions.RegexOptions.Multiline);
                 // Each match is one block: an index line, a line holding venue + race number +
                 // title, an input line, and an amount line ending in 円. Groups: 3 = venue, 4 =
                 // race number, 5 = title, 6 = input, 7 = amount.
-                var matches6 = regex6.Matches(normalizedText);
+                var blockMatches = blockRegex.Matches(normalizedText);
 
-                if (matches6.Count > 0)
+                if (blockMatches.Count > 0)
                 {
-                    foreach (System.Text.RegularExpressions.Match m in matches6)
+                    foreach (System.Text.RegularExpressions.Match m in blockMatches)
                     {
                         string jyoName = m.Groups[3].Value;
                         // An unknown venue cannot really occur here because the regex only accepts
                         // dictionary keys, but the lookup still defaults to 05.
-                        string jyoCode6 = jyoDict.ContainsKey(jyoName) ? jyoDict[jyoName] : "05";
-                        int raceNum6 = int.TryParse(m.Groups[4].Value, out int rNum) ? rNum : 11;
+                        string jyoCode = jyoDict.ContainsKey(jyoName) ? jyoDict[jyoName] : "05";
+                        int raceNum = int.TryParse(m.Groups[4].Value, out int rNum) ? rNum : 11;
                         // Only the full-width 3 is normalised, so titles written with a full-width
                         // 3 still match the ASCII ticket-type names below.
                         string title = m.Groups[5].Value.Trim().Replace("３", "3");
@@ -195,13 +195,13 @@ namespace caldaTix
                         }
 
                         string inputDisp = m.Groups[6].Value.Trim();
-                        int amount6 = 100;
+                        int amount = 100;
                         // A missing, unparsable or zero amount falls back to 100 yen.
-                        if (int.TryParse(m.Groups[7].Value.Replace(",", "").Trim(), out int amt) && amt > 0) amount6 = amt;
+                        if (int.TryParse(m.Groups[7].Value.Replace(",", "").Trim(), out int amt) && amt > 0) amount = amt;
 
                         // Race id = yyyyMMdd + 2-digit venue code + 2-digit race, e.g. 20240101 +
                         // 09 + 11 → "202401010911".
-                        string rId6 = DateTime.Today.ToString("yyyyMMdd") + jyoCode6 + raceNum6.ToString("D2");
+                        string raceId = DateTime.Today.ToString("yyyyMMdd") + jyoCode + raceNum.ToString("D2");
 
                         // タイトルと入力内容から買い目を展開
                         var combinedText = title + " " + inputDisp;
@@ -254,24 +254,24 @@ namespace caldaTix
                         var expanded = ExpandBetTickets(ticketType, combinedText, "", isMulti, h1, h2, h3);
                         int ticketCount = expanded.Count;
                         
-                        int amtPerTicket = amount6;
+                        int amtPerTicket = amount;
                         if (ticketCount > 1)
                         {
                             // The stake is split per ticket only when it divides evenly at 100 yen
                             // or more each. For example, 1400 yen over 14組 gives 100 yen each, and
                             // 1000 yen over 3 tickets is not split. Otherwise every ticket gets
                             // the full stake.
-                            if (boxCount > 0 && amount6 >= boxCount * 100 && amount6 % boxCount == 0)
+                            if (boxCount > 0 && amount >= boxCount * 100 && amount % boxCount == 0)
                             {
-                                amtPerTicket = amount6 / boxCount;
+                                amtPerTicket = amount / boxCount;
                             }
-                            else if (amount6 >= ticketCount * 100 && amount6 % ticketCount == 0)
+                            else if (amount >= ticketCount * 100 && amount % ticketCount == 0)
                             {
-                                amtPerTicket = amount6 / ticketCount;
+                                amtPerTicket = amount / ticketCount;
                             }
                             else
                             {
-                                amtPerTicket = amount6;
+                                amtPerTicket = amount;
                             }
                             // Can't trigger for positive amounts; it guards against a non-positive
                             // per-ticket value.
@@ -279,18 +279,18 @@ namespace caldaTix
                         }
                         else
                         {
-                            amtPerTicket = amount6;
+                            amtPerTicket = amount;
                         }
 
                         foreach (var expBet in expanded)
                         {
                             bets.Add(new ParsedBet
                             {
-                                RaceId = rId6,
+                                RaceId = raceId,
                                 RaceDate = targetDateStr,
                                 JyoName = jyoName,
-                                RaceNum = raceNum6,
-                                RaceName = $"{jyoName}{raceNum6}R",
+                                RaceNum = raceNum,
+                                RaceName = $"{jyoName}{raceNum}R",
                                 TicketType = ticketType,
                                 BetNumbers = expBet,
                                 Amount = amtPerTicket

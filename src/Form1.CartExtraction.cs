@@ -322,10 +322,10 @@ public partial class Form1 : Form
                         // evenly, so it stays 1,000.
                         if (!foundKakuPrice && count > 1)
                         {
-                            var ms = System.Text.RegularExpressions.Regex.Match(targetCombi + " " + rowTextStr, @"(\d+)\s*組");
-                            int nameSetCount = ms.Success && int.TryParse(ms.Groups[1].Value, out int nsv) && nsv > 0 ? nsv : count;
-                            if (nameSetCount > 0 && parsedUnitPrice >= nameSetCount * 100 && parsedUnitPrice % nameSetCount == 0)
-                                unitPrice = parsedUnitPrice / nameSetCount;
+                            var setCountMatch = System.Text.RegularExpressions.Regex.Match(targetCombi + " " + rowTextStr, @"(\d+)\s*組");
+                            int setCount = setCountMatch.Success && int.TryParse(setCountMatch.Groups[1].Value, out int nsv) && nsv > 0 ? nsv : count;
+                            if (setCount > 0 && parsedUnitPrice >= setCount * 100 && parsedUnitPrice % setCount == 0)
+                                unitPrice = parsedUnitPrice / setCount;
                             else if (parsedUnitPrice >= count * 100 && parsedUnitPrice % count == 0)
                                 unitPrice = parsedUnitPrice / count;
                             else unitPrice = parsedUnitPrice;
