@@ -49,7 +49,7 @@ namespace caldaTix
                 // JSからのポストメッセージ受信時ハンドラ（文字列・Json両方に対応）
                 _webViewYoutube.CoreWebView2.WebMessageReceived += (s, e) =>
                 {
-                    // Any exception from reading the message or from LaunchYoutubeLive is
+                    // Any exception from reading the message or from OpenJraLiveStream is
                     // swallowed here, so one bad message cannot break later messages or the UI
                     // thread.
                     try
@@ -502,7 +502,7 @@ namespace caldaTix
                     })();
                 ");
 
-                // NavigationCompleted 案 Ａ (複数再登録・併用)
+                // NavigationCompleted (複数再登録・併用)
                 _webViewYoutube.CoreWebView2.NavigationCompleted += async (s, e) =>
                 {
                     // Runs the same page script again once each navigation finishes. A
@@ -894,7 +894,7 @@ namespace caldaTix
                     catch { }
                 };
 
-                // SourceChanged 案 Ｂ (SPA内遷移・復帰対応)
+                // SourceChanged (SPA内遷移・復帰対応)
                 _webViewYoutube.CoreWebView2.SourceChanged += async (s, e) =>
                 {
                     // Also runs the page script when the source URL changes. This covers moving

@@ -181,7 +181,7 @@ del ""%~f0""
                 }
                 else
                 {
-                    if (isManual) ShowMessage($"お使いのバージョン (" + currentVersion + ") は最新です。", "バージョン確認", MessageBoxIcon.Information);
+                    if (isManual) ShowMessage("お使いのバージョン (" + currentVersion + ") は最新です。", "バージョン確認", MessageBoxIcon.Information);
                 }
             }
             catch (Exception ex)
