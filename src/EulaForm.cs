@@ -241,7 +241,7 @@ namespace caldaTix
                         iniBuilder.AppendLine("ZoomFactor=0.80");
                         // Any existing settings file returns earlier, so this only creates a new
                         // file. If writing fails, the next start shows the agreement again.
-                        File.WriteAllText(settingsPath, iniBuilder.ToString(), System.Text.Encoding.UTF8);
+                        File.WriteAllText(settingsPath, iniBuilder.ToString(), Encoding.UTF8);
                     }
                     catch { }
                     // Returns true even if the settings file could not be written, so the current

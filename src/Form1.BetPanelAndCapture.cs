@@ -566,7 +566,7 @@ namespace caldaTix
                     // ExecuteScriptAsync returns its result as JSON, so a string comes back quoted
                     // and escaped and has to be deserialized. If that fails, the raw text is used
                     // as it is.
-                    decoded = System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? raw;
+                    decoded = JsonSerializer.Deserialize<string>(raw) ?? raw;
                 }
                 catch
                 {

@@ -167,7 +167,7 @@ namespace caldaTix
                 string normalizedText = text.Replace("\r\n", "\n").Replace("\r", "\n");
 
                 // 番号・レース名・入力内容・金額のブロックを1件ずつ抽出
-                var blockRegex = new System.Text.RegularExpressions.Regex(@"(?:^|\n)\s*(\d+)\s*\n\s*([^\n]*?(札幌|函館|福島|新潟|東京|中山|中京|京都|阪神|小倉)[^\n]*?(\d{1,2})R\s*([^\n]+))\s*\n\s*([^\n]+?)\s*\n\s*([0-9,]+)\s*円", System.Text.RegularExpressions.RegexOptions.Multiline);
+                var blockRegex = new Regex(@"(?:^|\n)\s*(\d+)\s*\n\s*([^\n]*?(札幌|函館|福島|新潟|東京|中山|中京|京都|阪神|小倉)[^\n]*?(\d{1,2})R\s*([^\n]+))\s*\n\s*([^\n]+?)\s*\n\s*([0-9,]+)\s*円", RegexOptions.Multiline);
                 // Each match is one block: an index line, a line holding venue + race number +
                 // title, an input line, and an amount line ending in 円. Groups: 3 = venue, 4 =
                 // race number, 5 = title, 6 = input, 7 = amount.
@@ -175,7 +175,7 @@ namespace caldaTix
 
                 if (blockMatches.Count > 0)
                 {
-                    foreach (System.Text.RegularExpressions.Match m in blockMatches)
+                    foreach (Match m in blockMatches)
                     {
                         string jyoName = m.Groups[3].Value;
                         // An unknown venue cannot really occur here because the regex only accepts
@@ -212,17 +212,17 @@ namespace caldaTix
                         var h3 = new List<int>();
 
                         // 「馬１」「馬２」「馬３」（枠）形式
-                        var mT1 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:馬１|枠１)[：:\s]*([^\n馬枠軸相手]+)");
-                        var mT2 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:馬２|枠２)[：:\s]*([^\n馬枠軸相手]+)");
-                        var mT3 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:馬３|枠３)[：:\s]*([^\n馬枠軸相手]+)");
+                        var mT1 = Regex.Match(inputDisp, @"(?:馬１|枠１)[：:\s]*([^\n馬枠軸相手]+)");
+                        var mT2 = Regex.Match(inputDisp, @"(?:馬２|枠２)[：:\s]*([^\n馬枠軸相手]+)");
+                        var mT3 = Regex.Match(inputDisp, @"(?:馬３|枠３)[：:\s]*([^\n馬枠軸相手]+)");
                         if (mT1.Success) h1 = ExtractNumbersFromStr(mT1.Groups[1].Value);
                         if (mT2.Success) h2 = ExtractNumbersFromStr(mT2.Groups[1].Value);
                         if (mT3.Success) h3 = ExtractNumbersFromStr(mT3.Groups[1].Value);
 
                         // 「軸」「１着」「２着」「３着」「相手」形式
-                        var mA1 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
-                        var mA2 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:２着|2着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
-                        var mA3 = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(?:相手|３着|3着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var mA1 = Regex.Match(inputDisp, @"(?:軸馬|軸枠|軸|１着|1着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var mA2 = Regex.Match(inputDisp, @"(?:２着|2着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
+                        var mA3 = Regex.Match(inputDisp, @"(?:相手|３着|3着)[：:\s]*((?:(?![１２３123]着)[^\n馬枠軸相手])+)");
                         
                         // Labelled 馬/枠 slots take priority; the 軸/着順/相手 labels only fill slots
                         // still empty.
@@ -239,7 +239,7 @@ namespace caldaTix
                         }
 
                         // 末尾の「14組」などの組数が馬番として誤抽出されることを防ぐ
-                        var boxCountMatch = System.Text.RegularExpressions.Regex.Match(inputDisp, @"(\d+)\s*組");
+                        var boxCountMatch = Regex.Match(inputDisp, @"(\d+)\s*組");
                         int boxCount = 0;
                         if (boxCountMatch.Success && int.TryParse(boxCountMatch.Groups[1].Value, out int bc))
                         {
@@ -321,7 +321,7 @@ namespace caldaTix
                 int raceNumFb = 11;
                 // The first 1–2 digit number followed by R or レース wins; any earlier such number,
                 // such as a stray "1R" in a heading, takes precedence.
-                var raceMatchFb = System.Text.RegularExpressions.Regex.Match(text, @"(\d{1,2})\s*(?:R|レース)");
+                var raceMatchFb = Regex.Match(text, @"(\d{1,2})\s*(?:R|レース)");
                 if (raceMatchFb.Success && int.TryParse(raceMatchFb.Groups[1].Value, out int rNumFb))
                     raceNumFb = rNumFb;
 
@@ -338,16 +338,16 @@ namespace caldaTix
                 }
 
                 int amountFb = 100;
-                var amountMatchFb = System.Text.RegularExpressions.Regex.Match(text, @"(?:合計金額|合計|投票金額|購入金額|金額)[：:\s]*([0-9,]+)\s*円");
+                var amountMatchFb = Regex.Match(text, @"(?:合計金額|合計|投票金額|購入金額|金額)[：:\s]*([0-9,]+)\s*円");
                 // If no labelled total is found, the first "<digits>円" in the text is used.
-                if (!amountMatchFb.Success) amountMatchFb = System.Text.RegularExpressions.Regex.Match(text, @"([0-9,]+)\s*円");
+                if (!amountMatchFb.Success) amountMatchFb = Regex.Match(text, @"([0-9,]+)\s*円");
                 if (amountMatchFb.Success && int.TryParse(amountMatchFb.Groups[1].Value.Replace(",", ""), out int amtFb) && amtFb > 0) amountFb = amtFb;
 
                 string betNumsFb = "1-2-3";
                 // Picks the first run of numbers joined by -, －, = or →. Spaces are tolerated
                 // around separators, and each part is rewritten without leading zeros, e.g. "01 -
                 // 05" → "1-5".
-                var numMatchFb = System.Text.RegularExpressions.Regex.Match(text, @"(\d{1,2}(?:\s*[-－=→]\s*\d{1,2})+)");
+                var numMatchFb = Regex.Match(text, @"(\d{1,2}(?:\s*[-－=→]\s*\d{1,2})+)");
                 if (numMatchFb.Success)
                 {
                     string[] parts = numMatchFb.Groups[1].Value.Split(new[] { '-', '－', '=', '→', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -508,8 +508,8 @@ namespace caldaTix
         private static List<int> ExtractNumbersFromStr(string text)
         {
             var numbers = new List<int>();
-            var matches = System.Text.RegularExpressions.Regex.Matches(text, @"\b(\d{1,2})\b");
-            foreach (System.Text.RegularExpressions.Match m in matches)
+            var matches = Regex.Matches(text, @"\b(\d{1,2})\b");
+            foreach (Match m in matches)
             {
                 if (int.TryParse(m.Value, out int v) && v >= 1 && v <= 18)
                 {
@@ -520,7 +520,7 @@ namespace caldaTix
         }
 
         // JSON配列のプロパティから馬番リストを抽出
-        private static List<int> ExtractHorseListFromElement(System.Text.Json.JsonElement item, string propName)
+        private static List<int> ExtractHorseListFromElement(JsonElement item, string propName)
         {
             var list = new List<int>();
             if (item.TryGetProperty(propName, out var el))

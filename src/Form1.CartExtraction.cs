@@ -143,7 +143,7 @@ public partial class Form1 : Form
             {
                 // Unwraps the JSON string literal to get the inner JSON object. If the raw result
                 // is not a string literal, it is parsed as it stands.
-                unescaped = System.Text.Json.JsonSerializer.Deserialize<string>(rawResult) ?? rawResult;
+                unescaped = JsonSerializer.Deserialize<string>(rawResult) ?? rawResult;
             }
             catch
             {
@@ -199,7 +199,7 @@ public partial class Form1 : Form
                         int unitPrice = 100;
                         if (b.TryGetProperty("unit", out var uEl))
                         {
-                            if (uEl.ValueKind == System.Text.Json.JsonValueKind.Number) unitPrice = uEl.GetInt32();
+                            if (uEl.ValueKind == JsonValueKind.Number) unitPrice = uEl.GetInt32();
                             else if (int.TryParse(uEl.GetString(), out int uInt)) unitPrice = uInt;
                         }
                         // Stakes from 1 to 99 are read as hundreds of yen, so 5 becomes 500. Zero

@@ -717,7 +717,7 @@ public partial class Form1 : Form
             catch { }
 
             // アップデートチェック
-            caldaTix.Services.AutoUpdateService.CheckForUpdates(false);
+            AutoUpdateService.CheckForUpdates(false);
 
             // ログイン済であれば設定情報をサーバーから最新取得
             if (!string.IsNullOrEmpty(_loggedInEmail))

@@ -29,7 +29,7 @@ namespace caldaTix
                 // A dedicated user data folder under LocalApplicationData keeps cookies, sign-in
                 // state and cache for this view across runs, separate from other WebView2
                 // instances. WebView2 creates the folder if it does not exist.
-                string ytUserDataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"caldaTix_IPAT", @"WebView2Live");
+                string ytUserDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"caldaTix_IPAT", @"WebView2Live");
                 // A null browser folder selects the installed Evergreen WebView2 runtime instead
                 // of a bundled fixed version.
                 var env = await CoreWebView2Environment.CreateAsync(null, ytUserDataFolder);
@@ -39,7 +39,7 @@ namespace caldaTix
 
                 // A black host background matches the black page styling of the injected CSS. This
                 // avoids a white frame while the page is still loading or resizing.
-                _webViewYoutube.DefaultBackgroundColor = System.Drawing.Color.Black;
+                _webViewYoutube.DefaultBackgroundColor = Color.Black;
                 // Developer tools are turned off so the F12 shortcut and the context-menu inspect
                 // entry do not open in the small view.
                 _webViewYoutube.CoreWebView2.Settings.AreDevToolsEnabled = false;

@@ -103,7 +103,7 @@ namespace caldaTix
 
                 // The browser profile lives under the user's LocalApplicationData, so cookies and
                 // logins persist between runs.
-                string userDataFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "caldaTix", "WebView2Data");
+                string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "caldaTix", "WebView2Data");
                 CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
                 await _webView.EnsureCoreWebView2Async(env);
                 _webView.CoreWebView2.Settings.AreDevToolsEnabled = true;
