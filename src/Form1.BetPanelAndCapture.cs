@@ -13,23 +13,23 @@ namespace caldaTix
 {
     public partial class Form1 : Form
     {
-        private void ToggleLeftPanel()
+        private void ToggleSidePanel()
         {
-            _isLeftPanelVisible = !_isLeftPanelVisible;
-            ApplyLeftPanelVisibility(_isLeftPanelVisible);
+            _isSidePanelVisible = !_isSidePanelVisible;
+            ApplySidePanelVisibility(_isSidePanelVisible);
             SaveLocalConfig();
         }
 
-        private void ApplyLeftPanelVisibility(bool visible)
+        private void ApplySidePanelVisibility(bool visible)
         {
             try
             {
                 if (_splitContainer == null) return;
                 _splitContainer.Panel2Collapsed = !visible;
-                if (_btnToggleLeft != null)
+                if (_btnToggleSide != null)
                 {
-                    _btnToggleLeft.Text = visible ? "📺 右パネルを隠す" : "📺 右パネルを表示";
-                    _btnToggleLeft.BackColor = visible ? Color.FromArgb(39, 174, 96) : Color.FromArgb(52, 73, 94);
+                    _btnToggleSide.Text = visible ? "📺 右パネルを隠す" : "📺 右パネルを表示";
+                    _btnToggleSide.BackColor = visible ? Color.FromArgb(39, 174, 96) : Color.FromArgb(52, 73, 94);
                 }
             }
             catch { }
@@ -39,22 +39,22 @@ namespace caldaTix
         {
             try
             {
-                if (_leftSplit == null || _leftSplit.IsDisposed) return;
+                if (_sideSplit == null || _sideSplit.IsDisposed) return;
                 int width = 0;
                 if (_splitContainer != null && !_splitContainer.IsDisposed)
                 {
                     width = _splitContainer.Panel2.ClientSize.Width;
                     if (width <= 0) width = Math.Max(200, this.ClientSize.Width - _splitContainer.SplitterDistance);
                 }
-                if (width <= 0 && _pnlLeft != null) width = _pnlLeft.ClientSize.Width;
+                if (width <= 0 && _pnlSide != null) width = _pnlSide.ClientSize.Width;
                 if (width <= 0) width = 400;
 
                 int ytHeight = (int)Math.Round(width * 9.0 / 16.0);
                 int availableHeight = Math.Max(180, this.ClientSize.Height - 160);
                 int finalHeight = Math.Max(180, Math.Min(availableHeight, ytHeight));
 
-                _leftSplit.SplitterDistance = finalHeight;
-                _leftSplitterDistance = finalHeight;
+                _sideSplit.SplitterDistance = finalHeight;
+                _sideSplitterDistance = finalHeight;
             }
             catch { }
         }
@@ -107,7 +107,7 @@ namespace caldaTix
             return dateStr;
         }
 
-        private async Task LoadLeftPanelBetsAsync()
+        private async Task LoadSidePanelBetsAsync()
         {
             // This can run from a background continuation, so every UI change below goes through
             // BeginInvoke. The guard stops BeginInvoke from being called before the handle exists
@@ -222,8 +222,8 @@ namespace caldaTix
                     // The list is swapped on the UI thread before the filter options and grid are
                     // rebuilt from it, so those two steps always read the same data.
                     _allBets = loaded;
-                    UpdateLeftDateFilterOptions();
-                    ApplyLeftBetFilter();
+                    UpdateSideDateFilterOptions();
+                    ApplySideBetFilter();
                 }));
             }
             catch (Exception ex)
@@ -241,7 +241,7 @@ namespace caldaTix
             }
         }
 
-        private void UpdateLeftDateFilterOptions()
+        private void UpdateSideDateFilterOptions()
         {
             // The previous choice is remembered by its date prefix, since the counts and totals in
             // the item text may change. If that date no longer exists, the selection falls back to
@@ -279,7 +279,7 @@ namespace caldaTix
             }
         }
 
-        private void ApplyLeftBetFilter()
+        private void ApplySideBetFilter()
         {
             _gridBets.Rows.Clear();
             // When nothing is selected, the grid is left empty and the summary label is not
@@ -292,7 +292,7 @@ namespace caldaTix
             {
                 string selItem = _cmbDateFilter.SelectedItem?.ToString() ?? "";
                 // The key is recovered by splitting on the two spaces plus "[" that
-                // UpdateLeftDateFilterOptions puts between the date and the totals. The two
+                // UpdateSideDateFilterOptions puts between the date and the totals. The two
                 // formats must stay in step.
                 string dateKey = selItem.Split(new[] { "  [" }, StringSplitOptions.None)[0].Trim();
                 filtered = filtered.Where(b => b.DateDisplay == dateKey);
@@ -372,7 +372,7 @@ namespace caldaTix
             _selectedBetRowIndex = -1;
         }
 
-        private async Task DeleteSelectedLeftBetAsync()
+        private async Task DeleteSelectedSideBetAsync()
         {
             if (_gridBets.SelectedRows.Count == 0) return;
             var row = _gridBets.SelectedRows[0];
@@ -393,7 +393,7 @@ namespace caldaTix
                 // is not refreshed.
                 if (resp.IsSuccessStatusCode)
                 {
-                    await LoadLeftPanelBetsAsync();
+                    await LoadSidePanelBetsAsync();
                 }
             }
             catch (Exception ex)
@@ -402,7 +402,7 @@ namespace caldaTix
             }
         }
 
-        private async Task DeleteLeftBetsByDateAsync()
+        private async Task DeleteSideBetsByDateAsync()
         {
             // Index 0 is the "all dates" entry. Bulk deletion only runs for a single date.
             if (_cmbDateFilter.SelectedIndex <= 0)
@@ -431,7 +431,7 @@ namespace caldaTix
                     var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
                     await _http.PostAsync("https://betnotify.example/api/tuti/bets", content);
                 }
-                await LoadLeftPanelBetsAsync();
+                await LoadSidePanelBetsAsync();
                 MessageBox.Show($"【{dateKey}】の馬券一覧を {targetsForDate.Count}件 すべて削除しました。", "削除完了", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
@@ -480,17 +480,17 @@ namespace caldaTix
             // from the script are caught inside, and the caller does not wait for it to finish.
             BeginInvoke((MethodInvoker)(async () =>
             {
-                if (_pnlRight != null)
+                if (_pnlBrowser != null)
                 {
                     if (isTaiken)
                     {
-                        _pnlRight.BackColor = Color.FromArgb(255, 232, 232);
-                        _pnlRight.Padding = new Padding(6);
+                        _pnlBrowser.BackColor = Color.FromArgb(255, 232, 232);
+                        _pnlBrowser.Padding = new Padding(6);
                     }
                     else
                     {
-                        _pnlRight.BackColor = Color.FromArgb(245, 247, 250);
-                        _pnlRight.Padding = new Padding(0);
+                        _pnlBrowser.BackColor = Color.FromArgb(245, 247, 250);
+                        _pnlBrowser.Padding = new Padding(0);
                     }
                 }
                 if (_webView?.CoreWebView2 != null)
@@ -700,7 +700,7 @@ namespace caldaTix
                     _progressBar.Visible = false;
 
                     TriggerShutterFlashEffect($"📸 馬券取得・保存完了！ ({registeredCount}件)");
-                    _ = LoadLeftPanelBetsAsync();
+                    _ = LoadSidePanelBetsAsync();
                 }
             }
             // 通信エラーなどで登録できなかったページは、次の確認でもう一度読む

@@ -104,21 +104,21 @@ public partial class Form1 : Form
         };
 
         // 「右パネルを隠す / 表示」ボタン
-        _btnToggleLeft = new Button
+        _btnToggleSide = new Button
         {
-            Text = _isLeftPanelVisible ? "📺 右パネルを隠す" : "📺 右パネルを表示",
+            Text = _isSidePanelVisible ? "📺 右パネルを隠す" : "📺 右パネルを表示",
             Font = new Font("メイリオ", 8.5f, FontStyle.Bold),
             Size = new Size(150, 34),
-            BackColor = _isLeftPanelVisible ? Color.FromArgb(39, 174, 96) : Color.FromArgb(52, 73, 94),
+            BackColor = _isSidePanelVisible ? Color.FromArgb(39, 174, 96) : Color.FromArgb(52, 73, 94),
             ForeColor = Color.White,
             FlatStyle = FlatStyle.Flat,
             Margin = new Padding(10, 1, 10, 0),
             Cursor = Cursors.Hand
         };
-        _btnToggleLeft.FlatAppearance.BorderSize = 0;
-        _btnToggleLeft.Click += (s, e) =>
+        _btnToggleSide.FlatAppearance.BorderSize = 0;
+        _btnToggleSide.Click += (s, e) =>
         {
-            ToggleLeftPanel();
+            ToggleSidePanel();
         };
 
         // 「設定」ボタン
@@ -254,7 +254,7 @@ public partial class Form1 : Form
         };
 
         // Buttons appear left to right in this order.
-        panelTopRight.Controls.AddRange(new Control[] { _btnSettings, _btnSwitchSite, btnZoomOut, _btnZoomReset, btnZoomIn, _btnToggleLeft, _btnClose });
+        panelTopRight.Controls.AddRange(new Control[] { _btnSettings, _btnSwitchSite, btnZoomOut, _btnZoomReset, btnZoomIn, _btnToggleSide, _btnClose });
         topPanel.Controls.Add(panelTopRight);
 
         this.Controls.Add(topPanel);
@@ -332,14 +332,14 @@ public partial class Form1 : Form
             FixedPanel = FixedPanel.Panel2 // 動画ペイン幅を保持するため
         };
 
-        _pnlLeft = new Panel
+        _pnlSide = new Panel
         {
             Dock = DockStyle.Fill,
             BackColor = Color.FromArgb(207, 212, 218),
             Padding = new Padding(0)
         };
 
-        _leftSplit = new SplitContainer
+        _sideSplit = new SplitContainer
         {
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
@@ -359,7 +359,7 @@ public partial class Form1 : Form
             Dock = DockStyle.Fill
         };
         pnlVideo.Controls.Add(_webViewYoutube);
-        _leftSplit.Panel1.Controls.Add(pnlVideo);
+        _sideSplit.Panel1.Controls.Add(pnlVideo);
 
         var pnlNotifications = new Panel
         {
@@ -418,7 +418,7 @@ public partial class Form1 : Form
             Cursor = Cursors.Hand
         };
         _btnRefreshBets.FlatAppearance.BorderSize = 0;
-        _btnRefreshBets.Click += async (s, e) => await LoadLeftPanelBetsAsync();
+        _btnRefreshBets.Click += async (s, e) => await LoadSidePanelBetsAsync();
 
         _btnDeleteBet = new Button
         {
@@ -488,7 +488,7 @@ public partial class Form1 : Form
             Cursor = Cursors.Hand
         };
         // Toggling the checkbox reloads the list rather than only filtering it again.
-        _chkShowNotifiedBets.CheckedChanged += async (s, e) => await LoadLeftPanelBetsAsync();
+        _chkShowNotifiedBets.CheckedChanged += async (s, e) => await LoadSidePanelBetsAsync();
         pnlHeaderRow2.Controls.Add(_chkShowNotifiedBets);
 
         // 行2: スマホリンク + 日付フィルタ
@@ -532,7 +532,7 @@ public partial class Form1 : Form
             Font = new Font("メイリオ", 8f)
         };
         // Changing the date only filters the rows already loaded and does not reload them.
-        _cmbDateFilter.SelectedIndexChanged += (s, e) => ApplyLeftBetFilter();
+        _cmbDateFilter.SelectedIndexChanged += (s, e) => ApplySideBetFilter();
         pnlHeaderRow2.Controls.Add(_cmbDateFilter);
 
         // Row 2 is docked to the bottom and row 1 to the top inside a 60px header: 26px plus 24px,
@@ -639,11 +639,11 @@ public partial class Form1 : Form
         // The Fill-docked grid must be in front of the header and summary panels in z-order.
         // Otherwise it would fill the whole pane and sit under them.
         _gridBets.BringToFront();
-        _leftSplit.Panel2.Controls.Add(pnlNotifications);
+        _sideSplit.Panel2.Controls.Add(pnlNotifications);
 
-        _pnlLeft.Controls.Add(_leftSplit);
+        _pnlSide.Controls.Add(_sideSplit);
 
-        _pnlRight = new Panel
+        _pnlBrowser = new Panel
         {
             Dock = DockStyle.Fill,
             BackColor = Color.FromArgb(245, 247, 250),
@@ -654,12 +654,12 @@ public partial class Form1 : Form
         {
             Dock = DockStyle.Fill
         };
-        _pnlRight.Controls.Add(_webView);
+        _pnlBrowser.Controls.Add(_webView);
 
-        _splitContainer.Panel1.Controls.Add(_pnlRight);
+        _splitContainer.Panel1.Controls.Add(_pnlBrowser);
         // The browser goes in Panel1 and the video/list pane in Panel2. FixedPanel.Panel2 keeps
         // the pane's width when the window is resized.
-        _splitContainer.Panel2.Controls.Add(_pnlLeft);
+        _splitContainer.Panel2.Controls.Add(_pnlSide);
 
         this.Controls.Add(_splitContainer);
 
@@ -668,7 +668,7 @@ public partial class Form1 : Form
         bottomPanel.SendToBack();
         _splitContainer.BringToFront();
 
-        // 右側 Web パネルを初期の最大幅に広げ、動画ペインを最小幅に抑える
+        // 左側 Web パネルを初期の最大幅に広げ、動画ペインを最小幅に抑える
         try
         {
             // The default splitter is at 70% of the client width. A saved distance is kept only
@@ -688,7 +688,7 @@ public partial class Form1 : Form
             UpdateYoutubeBestSize();
 
             // パネルの表示・非表示切り替え
-            ApplyLeftPanelVisibility(_isLeftPanelVisible);
+            ApplySidePanelVisibility(_isSidePanelVisible);
 
             // The handler is attached after the first placement, so the initial setting does not
             // call it a second time.

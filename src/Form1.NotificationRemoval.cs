@@ -60,7 +60,7 @@ namespace caldaTix
 				var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
 				var response = await _http.PostAsync("https://notify.example/api/tuti/bets", content);
 				// The list is reloaded only on success; on failure the grid stays as it was.
-				if (response.IsSuccessStatusCode) { MessageBox.Show($"{targetDateDisplay} の馬券 ({countInDate}件) を通知対象から削除しました。", "一括通知削除完了", MessageBoxButtons.OK, MessageBoxIcon.Information); await LoadLeftPanelBetsAsync(); }
+				if (response.IsSuccessStatusCode) { MessageBox.Show($"{targetDateDisplay} の馬券 ({countInDate}件) を通知対象から削除しました。", "一括通知削除完了", MessageBoxButtons.OK, MessageBoxIcon.Information); await LoadSidePanelBetsAsync(); }
 				else { MessageBox.Show("削除処理に失敗しました。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); }
 			}
 			catch (Exception ex) { MessageBox.Show("一括削除エラー: " + ex.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -86,7 +86,7 @@ namespace caldaTix
 				// A non-success status throws here, so it is reported through the catch and the
 				// reload is skipped.
 				response.EnsureSuccessStatusCode();
-				await LoadLeftPanelBetsAsync();
+				await LoadSidePanelBetsAsync();
 			}
 			catch (Exception ex) { MessageBox.Show("削除エラー: " + ex.Message, "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error); }
 		}

@@ -42,7 +42,7 @@ namespace caldaTix
                 _hideStartup = f.HideStartup;
                 SaveLocalConfig();
                 UpdateUserStatus();
-                LoadLeftPanelBetsAsync();
+                LoadSidePanelBetsAsync();
             }
         }
 
@@ -83,7 +83,7 @@ namespace caldaTix
             {
                 f.Icon = this.Icon;
                 f.ShowDialog(this);
-                LoadLeftPanelBetsAsync();
+                LoadSidePanelBetsAsync();
             }
         }
 
@@ -178,7 +178,7 @@ namespace caldaTix
                 InitializeYoutubeWebViewAsync();
 
                 // ここではネット待ちしないで読み込みます
-                LoadLeftPanelBetsAsync();
+                LoadSidePanelBetsAsync();
             }
             catch (Exception)
             {

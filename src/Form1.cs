@@ -14,8 +14,8 @@ namespace caldaTix
     public partial class Form1 : Form
     {
         private SplitContainer _splitContainer;
-        private Panel _pnlLeft;
-        private Panel _pnlRight;
+        private Panel _pnlSide;
+        private Panel _pnlBrowser;
         private Microsoft.Web.WebView2.WinForms.WebView2 _webView;
         private Button _btnSettings;
         private Button _btnSwitchSite;
@@ -32,13 +32,13 @@ namespace caldaTix
         // 監視・実行用の時間計測タイマー
         private System.Windows.Forms.Timer _pollTimer;
 
-        // 左画面側のSPLITCONTAINER参照
-        private SplitContainer _leftSplit;
+        // 右画面側のSPLITCONTAINER参照
+        private SplitContainer _sideSplit;
 
-        // 左上：YouTubeプレビュー用
+        // 右上：YouTubeプレビュー用
         private Microsoft.Web.WebView2.WinForms.WebView2 _webViewYoutube;
 
-        // 左下：投票一覧用
+        // 右下：投票一覧用
         private DataGridView _gridBets;
         private Button _btnRefreshBets;
         private Button _btnDeleteBet;
@@ -73,9 +73,9 @@ namespace caldaTix
         private int _savedWidth = 0;
         private int _savedHeight = 0;
         private int _splitterDistance = 480;
-        private int _leftSplitterDistance = 250;
-        private bool _isLeftPanelVisible = true;
-        private Button _btnToggleLeft;
+        private int _sideSplitterDistance = 250;
+        private bool _isSidePanelVisible = true;
+        private Button _btnToggleSide;
         private Button _btnZoomReset;
 
         public Form1()
@@ -130,14 +130,14 @@ namespace caldaTix
                     if (l.StartsWith("SplitterDistance="))
                         int.TryParse(l.Substring("SplitterDistance=".Length).Trim(), out _splitterDistance);
                     if (l.StartsWith("LeftSplitterDistance="))
-                        int.TryParse(l.Substring("LeftSplitterDistance=".Length).Trim(), out _leftSplitterDistance);
+                        int.TryParse(l.Substring("LeftSplitterDistance=".Length).Trim(), out _sideSplitterDistance);
                     if (l.StartsWith("IsLeftPanelVisible="))
-                        bool.TryParse(l.Substring("IsLeftPanelVisible=".Length).Trim(), out _isLeftPanelVisible);
+                        bool.TryParse(l.Substring("IsLeftPanelVisible=".Length).Trim(), out _isSidePanelVisible);
                     // The legacy "IsBetPanelVisible=" key is still read into the same flag; it
                     // comes after "IsLeftPanelVisible=" in this chain, so when a file holds both
                     // keys the later line in the file wins.
                     if (l.StartsWith("IsBetPanelVisible="))
-                        bool.TryParse(l.Substring("IsBetPanelVisible=".Length).Trim(), out _isLeftPanelVisible);
+                        bool.TryParse(l.Substring("IsBetPanelVisible=".Length).Trim(), out _isSidePanelVisible);
                     if (l.StartsWith("ZoomFactor="))
                         double.TryParse(l.Substring("ZoomFactor=".Length).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _zoomFactor);
                     if (l.StartsWith("WindowWidth="))
@@ -174,14 +174,14 @@ namespace caldaTix
                 if (_savedHeight > 0) sb.AppendLine("WindowHeight=" + _savedHeight.ToString());
 
                 // 💡 スプリッター位置の保存
-                if (_splitContainer != null && !_splitContainer.IsDisposed && _isLeftPanelVisible)
+                if (_splitContainer != null && !_splitContainer.IsDisposed && _isSidePanelVisible)
                     _splitterDistance = _splitContainer.SplitterDistance;
-                if (_leftSplit != null && !_leftSplit.IsDisposed)
-                    _leftSplitterDistance = _leftSplit.SplitterDistance;
+                if (_sideSplit != null && !_sideSplit.IsDisposed)
+                    _sideSplitterDistance = _sideSplit.SplitterDistance;
                 
                 sb.AppendLine("SplitterDistance=" + _splitterDistance.ToString());
-                sb.AppendLine("LeftSplitterDistance=" + _leftSplitterDistance.ToString());
-                sb.AppendLine("IsLeftPanelVisible=" + _isLeftPanelVisible.ToString());
+                sb.AppendLine("LeftSplitterDistance=" + _sideSplitterDistance.ToString());
+                sb.AppendLine("IsLeftPanelVisible=" + _isSidePanelVisible.ToString());
 
                 // The whole file is rewritten each time, so any key not emitted here, including
                 // the legacy bet-panel key, is dropped on the next save.

@@ -16,7 +16,7 @@ public class BetListTests
         grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[column].Value?.ToString()).ToArray();
 
     [Fact]
-    public void J7_LeftPanelListsTheWeeksBetsByDate() => Run(async () =>
+    public void J7_SidePanelListsTheWeeksBetsByDate() => Run(async () =>
     {
         const string email = "j7@example.jp";
         var today = DateTime.Today;
@@ -52,7 +52,7 @@ public class BetListTests
         await WaitFor(() => grid.Rows.Count == 1 && summary.Text == "点数: 1点  |  合計: ¥100", "reload");
 
         Set(form, "_loggedInEmail", "");
-        await CallAsync(form, "LoadLeftPanelBetsAsync");
+        await CallAsync(form, "LoadSidePanelBetsAsync");
         await WaitFor(() => dates.Text == "未ログイン" && grid.Rows.Count == 0, "logged out");
     });
 

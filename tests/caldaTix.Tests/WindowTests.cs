@@ -28,11 +28,11 @@ public class WindowTests
 
         switchSite.PerformClick();
         Assert.Equal(("本番即PATを開く", true), (switchSite.Text, Get<bool>(form, "_isTaikenMode")));
-        await WaitFor(() => Get<Panel>(form, "_pnlRight").BackColor.ToArgb() == System.Drawing.Color.FromArgb(255, 232, 232).ToArgb(), "pink theme");
+        await WaitFor(() => Get<Panel>(form, "_pnlBrowser").BackColor.ToArgb() == System.Drawing.Color.FromArgb(255, 232, 232).ToArgb(), "pink theme");
         await WaitFor(() => seen.Contains("読み込み中: https://www.jra.go.jp/IPAT_TAIKEN/s-pat/pw_010_i.html"), "trial site");
         switchSite.PerformClick();
         Assert.Equal(("体験サイトを開く", false), (switchSite.Text, Get<bool>(form, "_isTaikenMode")));
-        await WaitFor(() => Get<Panel>(form, "_pnlRight").BackColor.ToArgb() == System.Drawing.Color.FromArgb(245, 247, 250).ToArgb(), "live theme");
+        await WaitFor(() => Get<Panel>(form, "_pnlBrowser").BackColor.ToArgb() == System.Drawing.Color.FromArgb(245, 247, 250).ToArgb(), "live theme");
 
         // 体験の URL に着けばモードが自動で切り替わる
         view.CoreWebView2.Navigate(pages.Url("IPAT_TAIKEN/page.html"));
@@ -105,11 +105,11 @@ public class WindowTests
     {
         var form = await OpenMain("Email=", "HideStartup=True", "IsLeftPanelVisible=True");
         var split = Get<SplitContainer>(form, "_splitContainer");
-        Click(form, "_btnToggleLeft");
-        Assert.Equal((true, "📺 右パネルを表示", "False"), (split.Panel2Collapsed, Get<Button>(form, "_btnToggleLeft").Text, ReadIni()["IsLeftPanelVisible"]));
-        Click(form, "_btnToggleLeft");
-        Assert.Equal((false, "📺 右パネルを隠す", "True"), (split.Panel2Collapsed, Get<Button>(form, "_btnToggleLeft").Text, ReadIni()["IsLeftPanelVisible"]));
-        Assert.Equal((split.SplitterDistance.ToString(), Get<SplitContainer>(form, "_leftSplit").SplitterDistance.ToString()),
+        Click(form, "_btnToggleSide");
+        Assert.Equal((true, "📺 右パネルを表示", "False"), (split.Panel2Collapsed, Get<Button>(form, "_btnToggleSide").Text, ReadIni()["IsLeftPanelVisible"]));
+        Click(form, "_btnToggleSide");
+        Assert.Equal((false, "📺 右パネルを隠す", "True"), (split.Panel2Collapsed, Get<Button>(form, "_btnToggleSide").Text, ReadIni()["IsLeftPanelVisible"]));
+        Assert.Equal((split.SplitterDistance.ToString(), Get<SplitContainer>(form, "_sideSplit").SplitterDistance.ToString()),
             (ReadIni()["SplitterDistance"], ReadIni()["LeftSplitterDistance"]));
     });
 
