@@ -1,6 +1,4 @@
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using System.Text.Json;
 using caldaTix.Services;
 
 namespace caldaTix;

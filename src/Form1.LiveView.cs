@@ -1,13 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Net.Http;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 
 namespace caldaTix

@@ -1,11 +1,6 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using System;
-using System.Drawing.Printing;
-using System.Drawing.Text;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using System.Text.Json;
-using System.Text;
 using System.Threading.Tasks;
 using System.Net.Http;
 

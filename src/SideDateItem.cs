@@ -1,9 +1,4 @@
-using System.Drawing.Drawing2D;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
 
 namespace caldaTix
 {
