@@ -133,8 +133,8 @@ namespace caldaTix
                 // When the checkbox does not exist yet, show_all=1 is sent, so the full list is
                 // requested.
                 bool showAll = _chkShowNotifiedBets?.Checked ?? true;
-                string af = showAll ? "&show_all=1" : "";
-                string url = "https://betnotify.example/api/tuti/bets?email=" + Uri.EscapeDataString(_loggedInEmail) + af;
+                string showAllQuery = showAll ? "&show_all=1" : "";
+                string url = "https://betnotify.example/api/tuti/bets?email=" + Uri.EscapeDataString(_loggedInEmail) + showAllQuery;
 
                 var resp = await _http.GetAsync(url);
                 if (!resp.IsSuccessStatusCode)
